@@ -9,7 +9,6 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
     using System.Runtime.Remoting;
     using System.Runtime.InteropServices;    
     using System.Runtime.InteropServices.ComTypes;
-    using ComRegistrationLogger;
 
 	[ComVisible(false)]
     public class TypeLibraryService
@@ -266,7 +265,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 			tAttr = new System.Runtime.InteropServices.ComTypes.TYPELIBATTR();
 			System.Runtime.InteropServices.ComTypes.ITypeLib tLib =
 				(System.Runtime.InteropServices.ComTypes.ITypeLib)
-				Marshal.GetTypedObjectForIUnknown( pLib, typeof(System.Runtime.InteropServices.ComTypes.ITypeLib) );
+				Marshal.GetObjectForIUnknown( pLib );
 
 			// pLib is reused to hold the TYPELIBATTR pointer, which is read below and never handed
 			// back through ReleaseTLibAttr.
@@ -897,7 +896,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 return null;
             }
 
-            return (ITypeLib)Marshal.GetTypedObjectForIUnknown(tlbPtr, typeof(ITypeLib));
+            return (ITypeLib)Marshal.GetObjectForIUnknown(tlbPtr);
         }
 
         /// <summary>
@@ -922,7 +921,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 return null;
             }
 
-            return (ITypeLib)Marshal.GetTypedObjectForIUnknown(tlbPtr, typeof(ITypeLib));
+            return (ITypeLib)Marshal.GetObjectForIUnknown(tlbPtr);
         }
 
         /// <summary>
@@ -1820,13 +1819,13 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             bool unreg      = GetUnregisterToken( cmdLine);
             bool silent     = GetSilentToken( cmdLine );
             bool regTlb     = GetTlbToken( cmdLine );
+            fileParam       = GetFileToken( cmdLine );
 
             // Asking for register and unregister together yields tknUnknown, which
             // ExecuteOperation treats like a help request: it prints usage and returns true.
             if ( reg && unreg )
                 return BatchScriptCommandTokens.tknUnknown;
 
-            fileParam       = GetFileToken( cmdLine );
 
             // Exactly one of tknRegister, tknUnregister or tknFile is set here; tknTlb and
             // tknSilent are ORed on top. Codebase and GAC switches are not folded into the tokens
@@ -2685,12 +2684,12 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                     {
                         string fName = Path.GetFileName(referenceAssembly);
                         fName = Path.ChangeExtension( fName, null );
-                        prsArg = "/ur /nologo \"" + assemblyPath + "\" FILEPATH \"" + referenceAssembly + "\" \"" + fName + "\"";
+                        prsArg = "/ur /nologo \"" + AssemblyName.GetAssemblyName(assemblyPath).FullName + "\" FILEPATH \"" + referenceAssembly + "\" \"" + fName + "\"";
                     }
                     else
                     {
                         // "/uf" forces removal even when other references exist.
-                        prsArg = "/uf /nologo \"" + assemblyPath + "\"";
+                        prsArg = "/uf /nologo \"" + AssemblyName.GetAssemblyName(assemblyPath).FullName + "\"";
                     }
                 
                     return ExecuteGACOperation( prsArg, "" );

@@ -375,7 +375,7 @@ namespace FENRILIA.Dev.Tools.ComReg
 					{
 						lblFileType.Text = "Batch Execution List File";
 						//	Set current directory:
-						int		separatorPos = pathname.LastIndexOf("\\");
+						int		separatorPos = pathname.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
 						if (-1 < separatorPos)
 						{
 							string	targetFolder = pathname.Substring(0, separatorPos);
@@ -651,6 +651,9 @@ namespace FENRILIA.Dev.Tools.ComReg
 				{
 					regOptions = BaseUtilitiesModule.TypeLibraryService.AssemblyRegistrationTypes.regDefault;
 				}
+				_ExecContext.TlbExtraction = chkWithTypelib.Checked;
+				if (_ExecContext.TlbExtraction)
+					regOptions |= BaseUtilitiesModule.TypeLibraryService.AssemblyRegistrationTypes.regWithTlb;
 
                 //	Register .NET assembly for COM interoperability:
                 if (false == TypeLibraryService.RegisterAssemblyForCOMInterop(txtPathname.Text, regOptions))
@@ -702,6 +705,7 @@ namespace FENRILIA.Dev.Tools.ComReg
 			if (-1 < lblFileType.Text.IndexOf(".NET"))
 			{
 				//	Unregister .NET assembly for COM interoperability:
+				_ExecContext.TlbExtraction = chkWithTypelib.Checked;
 				if (false == TypeLibraryService.UnRegisterAssemblyForCOMInterop(txtPathname.Text, (2 == cbxRegisterOptions.SelectedIndex), _ExecContext.TlbExtraction))
 				{
 					//	Sulk:
