@@ -1,0 +1,66 @@
+using System.IO;
+using FENRILIA.Dev.Tools.BaseUtilitiesModule;
+using Xunit;
+
+namespace ComReg.Tests
+{
+	public class TypelibTests
+	{
+		static readonly string Win32Key = Path.Combine(Sandbox.SampleKey, "2.5", "409", "win32", "values.xml");
+
+		[Fact]
+		public void RegisterThenUnregisterATypelib()
+		{
+			using (Sandbox sandbox = new Sandbox())
+			{
+				Assert.True(Sandbox.Execute("-r -f=" + sandbox.In("sample.tlb")));
+				Assert.Contains(">" + sandbox.In("sample.tlb") + "</value>", File.ReadAllText(Win32Key));
+
+				Assert.True(Sandbox.Execute("-u -f=" + sandbox.In("sample.tlb")));
+				Assert.False(Directory.Exists(Sandbox.SampleKey));
+			}
+		}
+
+		[Fact]
+		public void UnregisteringATypelibThatIsNotRegisteredFails()
+		{
+			using (Sandbox sandbox = new Sandbox())
+			{
+				Assert.False(Sandbox.Execute("-u -f=" + sandbox.In("sample.tlb")));
+			}
+		}
+
+		[Fact]
+		public void OnlyARealTypelibIsAContainer()
+		{
+			using (Sandbox sandbox = new Sandbox())
+			{
+				byte[] wrongMagic = File.ReadAllBytes(sandbox.In("sample.tlb"));
+				wrongMagic[0] = (byte)'X';
+				File.WriteAllBytes(sandbox.In("wrong.tlb"), wrongMagic);
+				File.WriteAllText(sandbox.In("notes.txt"), "not a typelib\n");
+
+				Assert.Equal(TypeLibraryService.InputFileTypes.iftTypelibContainer, TypeLibraryService.GetPathnameType(sandbox.In("sample.tlb")));
+				Assert.Equal(TypeLibraryService.InputFileTypes.iftUnknown, TypeLibraryService.GetPathnameType(sandbox.In("wrong.tlb")));
+				Assert.Equal(TypeLibraryService.InputFileTypes.iftUnknown, TypeLibraryService.GetPathnameType(sandbox.In("notes.txt")));
+			}
+		}
+
+		[Fact]
+		public void WindowRegistersAndUnregistersATypelib()
+		{
+			using (Sandbox sandbox = new Sandbox())
+			{
+				Sandbox.OnWindow(window =>
+				{
+					window.Open(sandbox.In("sample.tlb"));
+					Assert.Equal("COM Typelib Container", window.Text("lblFileType"));
+					Assert.Equal("COM Typelib registration succeeded!", window.Click("cmdRegisterTypeLib"));
+					Assert.True(File.Exists(Win32Key));
+					Assert.Equal("COM Typelib unregistration succeeded!", window.Click("cmdUnregisterTypeLib"));
+					Assert.False(Directory.Exists(Sandbox.SampleKey));
+				});
+			}
+		}
+	}
+}
