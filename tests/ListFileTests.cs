@@ -56,22 +56,14 @@ namespace ComReg.Tests
 		[Fact]
 		public void WindowExecutesAListFile()
 		{
-			string current = Environment.CurrentDirectory;
 			using (Sandbox sandbox = new Sandbox())
 			{
 				File.WriteAllText(sandbox.In("jobs.listfile"), "<listfile>\n" + Jobs);
-				try
+				Sandbox.OnWindow(window =>
 				{
-					Sandbox.OnWindow(window =>
-					{
-						window.Open(sandbox.In("jobs.listfile"));
-						Assert.Equal("Execution of the batch list file succeeded!", window.Click("cmdCreateTypeLib"));
-					});
-				}
-				finally
-				{
-					Environment.CurrentDirectory = current;
-				}
+					window.Open(sandbox.In("jobs.listfile"));
+					Assert.Equal("Execution of the batch list file succeeded!", window.Click("cmdCreateTypeLib"));
+				});
 				AssertJobsDone(sandbox);
 			}
 		}

@@ -81,10 +81,12 @@ namespace ComReg.Tests
 
 		/// <summary>
 		/// Opens the main window on a thread of its own, with the context Main gives a window start,
-		/// and hands it to the action.
+		/// and hands it to the action. Opening a list file moves the current folder to the file's;
+		/// it is put back afterwards.
 		/// </summary>
 		public static void OnWindow(Action<Window> action)
 		{
+			string current = Environment.CurrentDirectory;
 			Exception error = null;
 			Thread thread = new Thread(() =>
 			{
@@ -107,6 +109,7 @@ namespace ComReg.Tests
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 			thread.Join();
+			Environment.CurrentDirectory = current;
 			if (error != null)
 				throw new Exception("window test failed", error);
 		}
