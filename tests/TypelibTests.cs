@@ -22,6 +22,20 @@ namespace ComReg.Tests
 		}
 
 		[Fact]
+		public void FileSwitchTakesAQuotedPathWithSpacesAndIsRequired()
+		{
+			using (Sandbox sandbox = new Sandbox())
+			{
+				File.Copy(sandbox.In("sample.tlb"), sandbox.In("my lib.tlb"));
+				Assert.True(Sandbox.Execute("-r -f=\"" + sandbox.In("my lib.tlb") + "\""));
+				Assert.Contains(">" + sandbox.In("my lib.tlb") + "</value>", File.ReadAllText(Win32Key));
+
+				Assert.False(Sandbox.Execute("-u "));
+				Assert.True(File.Exists(Win32Key));
+			}
+		}
+
+		[Fact]
 		public void UnregisteringATypelibThatIsNotRegisteredFails()
 		{
 			using (Sandbox sandbox = new Sandbox())

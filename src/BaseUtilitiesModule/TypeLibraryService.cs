@@ -1826,7 +1826,6 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             if ( reg && unreg )
                 return BatchScriptCommandTokens.tknUnknown;
 
-
             // Exactly one of tknRegister, tknUnregister or tknFile is set here; tknTlb and
             // tknSilent are ORed on top. Codebase and GAC switches are not folded into the tokens
             // and are read separately through ApplicationExecutionContext.
