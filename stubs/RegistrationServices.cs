@@ -22,7 +22,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             List<Type> classes = GetComClasses(assembly);
             foreach ( Type type in classes )
             {
-                string clsid  = TypeLibConverter.IdentityGuid(type, type.FullName).ToString("B").ToUpperInvariant();
+                string clsid  = GetClassId(type);
                 string progId = GetProgId(type);
                 using ( RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid) )
                 {
@@ -58,7 +58,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             List<Type> classes = GetComClasses(assembly);
             foreach ( Type type in classes )
             {
-                string clsid = TypeLibConverter.IdentityGuid(type, type.FullName).ToString("B").ToUpperInvariant();
+                string clsid = GetClassId(type);
                 Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + clsid, false);
                 Registry.ClassesRoot.DeleteSubKeyTree(GetProgId(type), false);
             }
@@ -83,6 +83,11 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                     classes.Add(type);
             }
             return classes;
+        }
+
+        private static string GetClassId( Type type )
+        {
+            return TypeLibConverter.IdentityGuid(type, type.FullName).ToString("B").ToUpperInvariant();
         }
 
         private static string GetProgId( Type type )

@@ -46,7 +46,6 @@ extern unsigned int SizeofResource(void *module, void *resource);
 extern void *LoadResource(void *module, void *resource);
 
 typedef struct typelib typelib;
-typedef HRESULT (*method)(typelib *self, ...);
 struct typelib {
 	const void *vtbl;
 	int refs;
@@ -225,15 +224,12 @@ static int write_default_value(const char *key, const char *value)
 HRESULT RegisterTypeLib(typelib *lib, const WCHAR *path, const WCHAR *helpdir)
 {
 	if (!lib || !path) return E_INVALIDARG;
-	TLIBATTR *attr;
-	HRESULT hr = ((HRESULT (*)(typelib *, TLIBATTR **))((void **)lib->vtbl)[7])(lib, &attr);
-	if (hr != S_OK) return hr;
+	const TLIBATTR *attr = &lib->attr;   /* the ITypeLib is one LoadTypeLib handed out */
 	const char *platform = platform_name(attr->syskind);
 	char version[4096], key[4200], number[16];
 	version_key(version, sizeof version, &attr->guid, attr->major, attr->minor);
 	snprintf(key, sizeof key, "%s/%x/%s", version, (unsigned)attr->lcid, platform ? platform : "");
 	snprintf(number, sizeof number, "%u", attr->flags);
-	((void (*)(typelib *, TLIBATTR *))((void **)lib->vtbl)[12])(lib, attr);
 	char *file = utf16_to_utf8(path), *help = helpdir ? utf16_to_utf8(helpdir) : NULL;
 	int ok = platform && file && write_default_value(key, file);
 	snprintf(key, sizeof key, "%s/flags", version);
