@@ -18,8 +18,7 @@ namespace ComReg.Tests
 
 		static void AssertJobsDone(Sandbox sandbox)
 		{
-			string key = Path.Combine(Sandbox.SampleKey, "2.5", "409", "win32", "values.xml");
-			Assert.Contains(">" + sandbox.In("sample.tlb") + "</value>", File.ReadAllText(key));
+			Assert.Contains(">" + sandbox.In("sample.tlb") + "</value>", File.ReadAllText(Sandbox.SampleWin32Key));
 			Assert.True(File.Exists(sandbox.In("ComGreeter.tlb")));
 		}
 

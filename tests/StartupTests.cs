@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Windows.Forms;
 using FENRILIA.Dev.Tools.BaseUtilitiesModule;
@@ -21,9 +20,8 @@ namespace ComReg.Tests
 		[Fact]
 		public void NoConsoleDetachesTheTerminalBeforeTheUsageIsPrinted()
 		{
-			string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "comreg.exe");
-			string inTerminal = Sandbox.RunProcess("script", "-qec \"mono '" + exe + "' -h\" /dev/null", Path.GetTempPath());
-			string detached = Sandbox.RunProcess("script", "-qec \"mono '" + exe + "' -nocon -h\" /dev/null", Path.GetTempPath());
+			string inTerminal = Sandbox.RunProcess("script", "-qec \"mono '" + Sandbox.Comreg + "' -h\" /dev/null", Path.GetTempPath());
+			string detached = Sandbox.RunProcess("script", "-qec \"mono '" + Sandbox.Comreg + "' -nocon -h\" /dev/null", Path.GetTempPath());
 			Assert.Contains("Syntax:", inTerminal);
 			Assert.Equal("", detached);
 		}

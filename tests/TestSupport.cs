@@ -23,7 +23,9 @@ namespace ComReg.Tests
 		public static readonly string Registry = Path.Combine(Path.GetTempPath(), "comreg-tests-registry");
 		public static readonly string TypelibKeys = Path.Combine(Registry, "ClassesRoot", "typelib");
 		public static readonly string SampleKey = Path.Combine(TypelibKeys, "{5d2f8e11-7c3a-4b6e-9a41-2f0c1d9e8b77}");
+		public static readonly string SampleWin32Key = Path.Combine(SampleKey, "2.5", "409", "win32", "values.xml");
 		static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
+		public static readonly string Comreg = Path.Combine(Output, "comreg.exe");
 
 		static Sandbox()
 		{
@@ -57,7 +59,7 @@ namespace ComReg.Tests
 		/// </summary>
 		public static string RunComreg(string arguments, string workingFolder)
 		{
-			return RunProcess("mono", "\"" + Path.Combine(Output, "comreg.exe") + "\" " + arguments, workingFolder);
+			return RunProcess("mono", "\"" + Comreg + "\" " + arguments, workingFolder);
 		}
 
 		public static string RunProcess(string program, string arguments, string workingFolder)

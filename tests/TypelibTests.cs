@@ -6,15 +6,13 @@ namespace ComReg.Tests
 {
 	public class TypelibTests
 	{
-		static readonly string Win32Key = Path.Combine(Sandbox.SampleKey, "2.5", "409", "win32", "values.xml");
-
 		[Fact]
 		public void RegisterThenUnregisterATypelib()
 		{
 			using (Sandbox sandbox = new Sandbox())
 			{
 				Assert.True(Sandbox.Execute("-r -f=" + sandbox.In("sample.tlb")));
-				Assert.Contains(">" + sandbox.In("sample.tlb") + "</value>", File.ReadAllText(Win32Key));
+				Assert.Contains(">" + sandbox.In("sample.tlb") + "</value>", File.ReadAllText(Sandbox.SampleWin32Key));
 
 				Assert.True(Sandbox.Execute("-u -f=" + sandbox.In("sample.tlb")));
 				Assert.False(Directory.Exists(Sandbox.SampleKey));
@@ -28,10 +26,10 @@ namespace ComReg.Tests
 			{
 				File.Copy(sandbox.In("sample.tlb"), sandbox.In("my lib.tlb"));
 				Assert.True(Sandbox.Execute("-r -f=\"" + sandbox.In("my lib.tlb") + "\""));
-				Assert.Contains(">" + sandbox.In("my lib.tlb") + "</value>", File.ReadAllText(Win32Key));
+				Assert.Contains(">" + sandbox.In("my lib.tlb") + "</value>", File.ReadAllText(Sandbox.SampleWin32Key));
 
 				Assert.False(Sandbox.Execute("-u "));
-				Assert.True(File.Exists(Win32Key));
+				Assert.True(File.Exists(Sandbox.SampleWin32Key));
 			}
 		}
 
@@ -70,7 +68,7 @@ namespace ComReg.Tests
 					window.Open(sandbox.In("sample.tlb"));
 					Assert.Equal("COM Typelib Container", window.Text("lblFileType"));
 					Assert.Equal("COM Typelib registration succeeded!", window.Click("cmdRegisterTypeLib"));
-					Assert.True(File.Exists(Win32Key));
+					Assert.True(File.Exists(Sandbox.SampleWin32Key));
 					Assert.Equal("COM Typelib unregistration succeeded!", window.Click("cmdUnregisterTypeLib"));
 					Assert.False(Directory.Exists(Sandbox.SampleKey));
 				});
