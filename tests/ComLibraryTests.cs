@@ -47,6 +47,7 @@ namespace ComReg.Tests
 				Assert.True(Sandbox.Execute("-u -f=" + sandbox.In("server.dll")));
 				Assert.False(File.Exists(marker));
 				Assert.False(Sandbox.Execute("-u -f=" + sandbox.In("server.dll")));
+				Assert.False(Sandbox.Execute("-r -f=" + sandbox.In("twolibs.dll")));
 			}
 		}
 

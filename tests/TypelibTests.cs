@@ -34,6 +34,20 @@ namespace ComReg.Tests
 		}
 
 		[Fact]
+		public void SwitchesCountAtTheLineEndButNotInsideAPath()
+		{
+			using (Sandbox sandbox = new Sandbox())
+			{
+				File.Copy(sandbox.In("sample.tlb"), sandbox.In("my-help.tlb"));
+				Assert.True(Sandbox.Execute("-r -f=" + sandbox.In("my-help.tlb")));
+				Assert.Contains(">" + sandbox.In("my-help.tlb") + "</value>", File.ReadAllText(Sandbox.SampleWin32Key));
+
+				Assert.True(Sandbox.Execute("-f=" + sandbox.In("sample.tlb") + " -r"));
+				Assert.Contains(">" + sandbox.In("sample.tlb") + "</value>", File.ReadAllText(Sandbox.SampleWin32Key));
+			}
+		}
+
+		[Fact]
 		public void UnregisteringATypelibThatIsNotRegisteredFails()
 		{
 			using (Sandbox sandbox = new Sandbox())

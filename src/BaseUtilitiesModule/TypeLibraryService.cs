@@ -246,9 +246,11 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 			ctl.SaveAllChanges();
 
 			IntPtr			pLib			= IntPtr.Zero;
-			// pLib gets the ITypeLib pointer; it is never released here.
+			// pLib gets the ITypeLib pointer; it is released once registered.
 			LoadTypeLib(tlbPath, ref pLib);
 			RegisterTypeLib(pLib, tlbPath, "");
+			if ( pLib != IntPtr.Zero )
+				Marshal.Release(pLib);
 		}
 
 		/// <summary>
@@ -267,11 +269,14 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 				(System.Runtime.InteropServices.ComTypes.ITypeLib)
 				Marshal.GetObjectForIUnknown( pLib );
 
-			// pLib is reused to hold the TYPELIBATTR pointer, which is read below and never handed
-			// back through ReleaseTLibAttr.
-			tLib.GetLibAttr(out pLib);
+			// The TYPELIBATTR block is read and handed back through ReleaseTLibAttr, and pLib is
+			// released once the RCW holds its own reference.
+			IntPtr	pAttr;
+			tLib.GetLibAttr(out pAttr);
 			tAttr = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)
-				Marshal.PtrToStructure( pLib, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR) );
+				Marshal.PtrToStructure( pAttr, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR) );
+			tLib.ReleaseTLibAttr(pAttr);
+			Marshal.Release(pLib);
 
 			UnRegisterTypeLib(
 				ref tAttr.guid, 
@@ -896,7 +901,9 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 return null;
             }
 
-            return (ITypeLib)Marshal.GetObjectForIUnknown(tlbPtr);
+            ITypeLib tLib = (ITypeLib)Marshal.GetObjectForIUnknown(tlbPtr);
+            Marshal.Release(tlbPtr);
+            return tLib;
         }
 
         /// <summary>
@@ -921,7 +928,9 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 return null;
             }
 
-            return (ITypeLib)Marshal.GetObjectForIUnknown(tlbPtr);
+            ITypeLib tLib = (ITypeLib)Marshal.GetObjectForIUnknown(tlbPtr);
+            Marshal.Release(tlbPtr);
+            return tLib;
         }
 
         /// <summary>
@@ -1125,6 +1134,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                     TypeLibraryService.LogLevel,
                     message,
                     true);
+                FreeLibrary( comLibrary );
                 return false;
             }
 
@@ -1147,6 +1157,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 }
             }
 
+            FreeLibrary( comLibrary );
             return reslt;
         }
 
@@ -1178,6 +1189,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             }
 
             hr = RegisterTypeLib(tlbPtr, pathFull, Path.GetDirectoryName(pathFull));
+            Marshal.Release(tlbPtr);
             if ( hr != 0 )
             {
                 string message;
@@ -1602,13 +1614,14 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         }
 
         /// <summary>
-        /// The match needs a trailing space, so "-silent" as the last word on the line is not
-        /// found; ExecuteOperationBatch puts it at the front for that reason.
+        /// The match needs a trailing space, so one is added to the line first, and "-silent" is
+        /// found as the last word on the line as well.
         /// </summary>
         private static bool GetSilentToken( string cmdLine )
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
+            cmdLine += " ";
             return ( (-1 < cmdLine.IndexOf("-silent "))
                 ||   (-1 < cmdLine.IndexOf("/silent ")) );
         }
@@ -1617,6 +1630,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
+            cmdLine += " ";
             return ( (-1 < cmdLine.IndexOf("-codebase "))
                 ||   (-1 < cmdLine.IndexOf("/codebase ")) );
         }
@@ -1625,6 +1639,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
+            cmdLine += " ";
             return ( (-1 < cmdLine.IndexOf("-gac "))
                 ||   (-1 < cmdLine.IndexOf("/gac ")) );
         }
@@ -1633,6 +1648,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
+            cmdLine += " ";
             return ( (-1 < cmdLine.IndexOf("-tlb "))
                 ||   (-1 < cmdLine.IndexOf("/tlb ")) );
         }
@@ -1698,13 +1714,14 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 
         /// <summary>
         /// Matches "-r " or "/r " anywhere, including inside other text, and needs the trailing
-        /// space like the other boolean switches, so a switch at the very end of the line is
-        /// missed.
+        /// space like the other boolean switches, so one is added to the line first for a switch
+        /// at its very end.
         /// </summary>
         private static bool GetRegisterToken( string cmdLine )
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
+            cmdLine += " ";
             return ( (-1 < cmdLine.IndexOf("-r "))
                 ||   (-1 < cmdLine.IndexOf("-register "))
                 ||   (-1 < cmdLine.IndexOf("/r "))
@@ -1716,6 +1733,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
+            cmdLine += " ";
             return ( (-1 < cmdLine.IndexOf("-u "))
                 ||   (-1 < cmdLine.IndexOf("-unregister "))
                 ||   (-1 < cmdLine.IndexOf("/u "))
@@ -1727,8 +1745,11 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         {
             if ( null == cmdLine || cmdLine == string.Empty )
                 return false;
-            return ( (-1 < cmdLine.IndexOf("-h"))
-                ||   (-1 < cmdLine.IndexOf("/h"))
+            // -h[elp] and /h[elp] count only as whole words, so a path such as "my-header.tlb"
+            // or "/home/x.dll" asks for no help.
+            cmdLine = " " + cmdLine + " ";
+            return ( (-1 < cmdLine.IndexOf(" -h ")) || (-1 < cmdLine.IndexOf(" -help "))
+                ||   (-1 < cmdLine.IndexOf(" /h ")) || (-1 < cmdLine.IndexOf(" /help "))
                 ||   (-1 < cmdLine.IndexOf("-?"))
                 ||   (-1 < cmdLine.IndexOf("/?"))
                 );
@@ -1810,8 +1831,8 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             if ( 1 > cmdLine.Trim().Length )
                 return tokens;
 
-            // Help is checked before anything else and matches any "-h" or "/h" substring, so a
-            // path such as "/file=c:\home\x.dll" also counts as a help request.
+            // Help is checked before anything else; -h[elp] and /h[elp] count only as whole
+            // words.
             if ( GetHelpToken( cmdLine ) )
                 return BatchScriptCommandTokens.tknHelp;
 
@@ -1977,12 +1998,13 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             }
 
             // Operator precedence makes this "list file OR (plain -f with a type other than
-            // assembly, typelib container or COM library)". A bare executable given with only -f
-            // is therefore handed to the batch reader as well.
+            // assembly, typelib container, COM library or executable)". A bare executable given
+            // with only -f is reported below, not read as a list file.
             if ( pathnameType == InputFileTypes.iftListInputFile ||
                  tokens == BatchScriptCommandTokens.tknFile &&
                  ( pathnameType != InputFileTypes.iftDotNetAssembly &&
                    pathnameType != InputFileTypes.iftTypelibContainer &&
+                   pathnameType != InputFileTypes.iftUnmanagedExecutable &&
                    pathnameType != InputFileTypes.iftUnmanagedCOMLibrary ) )
             {
                 // Batch files are processed line by line, and each line goes back into
@@ -2449,7 +2471,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             [ DllImport("Fusion.dll", CharSet = CharSet.Auto) ]
             private static extern int GetCachePath(
                 int dwCacheFlags,
-                string pwzCachePath,
+                StringBuilder pwzCachePath,
                 ref uint pcchPath );
 
             [
@@ -2566,20 +2588,17 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             }
 
             /// <summary>
-            /// Sends a buffer of 1024 characters. Only the HRESULT is checked, and the returned
-            /// string is the managed buffer itself.
+            /// Sends a buffer of 1024 characters for fusion to fill. Only the HRESULT is checked,
+            /// and the returned string is the path written into the buffer.
             /// </summary>
             public static string GetAssemblyCachePath(AssemblyCacheFlags flags)
             {
-                StringBuilder pwzCachePath = new StringBuilder("pathbuffer",1024);
-                pwzCachePath.Append(0);
-                pwzCachePath.Append((char)'*',pwzCachePath.Capacity-11);
-                string pathBuffer = pwzCachePath.ToString();
-                uint l = (uint)pathBuffer.Length;
-                int result = GetCachePath((int)flags,pathBuffer,ref l);
+                StringBuilder pwzCachePath = new StringBuilder(1024);
+                uint l = (uint)pwzCachePath.Capacity;
+                int result = GetCachePath((int)flags,pwzCachePath,ref l);
                 if(0!=result)
                     return string.Empty;
-                return pathBuffer;
+                return pwzCachePath.ToString();
             }
         }
 
@@ -2809,14 +2828,27 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 
                 // InvokeMember on a static method ignores the target, but Activator.CreateInstance
                 // still builds an instance of the emitted type. Because PreserveSig is set, the
-                // HRESULT comes back as an int instead of an exception.
-                _LastError = (int)(_DllRegSrvcType.InvokeMember(
-                    /* Method to invoke */ strMethodName,
-                    /* Inoke option     */ BindingFlags.InvokeMethod,
-                    /* Binder object    */ (System.Reflection.Binder)null,
-                    /* Target           */ Activator.CreateInstance(_DllRegSrvcType),
-                    /* Invoke parameters*/ (object[])null)
-                    );
+                // HRESULT comes back as an int instead of an exception; a library that cannot be
+                // loaded or lacks the entry point throws, and counts as failure.
+                try
+                {
+                    _LastError = (int)(_DllRegSrvcType.InvokeMember(
+                        /* Method to invoke */ strMethodName,
+                        /* Inoke option     */ BindingFlags.InvokeMethod,
+                        /* Binder object    */ (System.Reflection.Binder)null,
+                        /* Target           */ Activator.CreateInstance(_DllRegSrvcType),
+                        /* Invoke parameters*/ (object[])null)
+                        );
+                }
+                catch(TargetInvocationException e)
+                {
+                    Exception inner = e.InnerException;
+                    if ( this._ThrowsExceptions )
+                    {
+                        throw;
+                    }
+                    return false;
+                }
 
                 if ( _LastError != 0 )
                 {
@@ -2834,17 +2866,19 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 
             private void CreateDllRegisterServiceType()
             {
-                // The module builder is shared and is not recreated for each instance
-                if ( null == _ModuleBuilder )
+                // The module builder is shared and is not recreated for each instance. It is read
+                // once, so another instance's finalizer clearing it cannot null it before use.
+                ModuleBuilder moduleBuilder = _ModuleBuilder;
+                if ( null == moduleBuilder )
                 {
                     AssemblyName    asmName = new AssemblyName();
                     asmName.Name            = "DllRegServerAssembly" + System.Guid.NewGuid().ToString("N");
 
                     AssemblyBuilder asmBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(asmName, AssemblyBuilderAccess.Run);
-                    _ModuleBuilder = asmBuilder.DefineDynamicModule("DllRegServerModule" );
+                    moduleBuilder = _ModuleBuilder = asmBuilder.DefineDynamicModule("DllRegServerModule" );
                 }
 
-                TypeBuilder typeBuilder = _ModuleBuilder.DefineType( "DllRegServerClass" + System.Guid.NewGuid().ToString("N") );
+                TypeBuilder typeBuilder = moduleBuilder.DefineType( "DllRegServerClass" + System.Guid.NewGuid().ToString("N") );
 
 				MethodBuilder MethBuilder;
 

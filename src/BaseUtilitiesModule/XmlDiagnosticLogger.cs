@@ -125,25 +125,23 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 		/// necessary since we're storing in the diskfile instead of a stream
 		private bool OutputTraceStorageRowToFile(string logentry)
 		{
-			string      logendingtag   = "</" + Name + ">";
+			string      logendingtag   = "</" + _TraceStorage.DataSetName + ">";
 
 			FileStream  filestm  = null;
 
 			try
 			{
-				// ASCII encoding turns non-ASCII characters into '?', so the byte length written
-				// matches the character count used when seeking back.
-				Byte[] endingtag    = Encoding.ASCII.GetBytes(logendingtag);
-				Byte[] newlogentry  = Encoding.ASCII.GetBytes(logentry);
+				// UTF-8, as the dataset writes the file; the seek back uses the tag's byte length.
+				Byte[] endingtag    = Encoding.UTF8.GetBytes(logendingtag);
+				Byte[] newlogentry  = Encoding.UTF8.GetBytes(logentry);
 
 				lock(this)
 				{
 					filestm = new FileStream(_FilePath,FileMode.Open,FileAccess.Write);
-					// The file must already end with the closing tag "</" + Name + ">"; seeking
-					// back by its byte length overwrites that tag, so each entry lands inside the
-					// root and the tag is rewritten after it. If the file holds anything after the
-					// tag, or Name changed since the file was written, the entry lands in the
-					// wrong place.
+					// The file must already end with the dataset's closing tag; seeking back by its
+					// byte length overwrites that tag, so each entry lands inside the root and the
+					// tag is rewritten after it. If the file holds anything after the tag, the
+					// entry lands in the wrong place.
 					filestm.Seek((filestm.Length - endingtag.Length),SeekOrigin.Begin);
 					filestm.Write(newlogentry,0,newlogentry.Length);
 					filestm.Write(endingtag,0,endingtag.Length);
@@ -156,6 +154,10 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 			{
 				lock(this)
 				{
+					if (filestm != null)
+					{
+						filestm.Close();
+					}
 				}
 				filestm = null;
 				return false;
@@ -388,7 +390,10 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 				{
 					return "";
 				}
-				return _TraceStorage.GetXml();
+				lock(this)
+				{
+					return _TraceStorage.GetXml();
+				}
 			}
 		}
 

@@ -416,6 +416,7 @@ namespace FENRILIA.Dev.Tools.ComReg
 			}
 			catch (Exception)
 			{
+				_InputFileType = TypeLibraryService.InputFileTypes.iftUnknown;
 				lblFileType.Text = "Unrecognized file type";
 				lblOpResult.Text = "File opening failed!";
 				//
@@ -456,8 +457,8 @@ namespace FENRILIA.Dev.Tools.ComReg
 				case TypeLibraryService.InputFileTypes.iftUnmanagedExecutable:
 				{
 					cmdCreateTypeLib.Enabled = false;
-					cmdRegisterTypeLib.Enabled = true;
-					cmdUnregisterTypeLib.Enabled = true;
+					cmdRegisterTypeLib.Enabled = (TypeLibraryService.InputFileTypes.iftTypelibContainer == _InputFileType);
+					cmdUnregisterTypeLib.Enabled = (TypeLibraryService.InputFileTypes.iftTypelibContainer == _InputFileType);
 					groupBox2.Enabled = false;
 					cbxRegisterOptions.Enabled = false;
 					chkWithTypelib.Checked = false;
