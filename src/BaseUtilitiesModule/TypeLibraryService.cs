@@ -2840,9 +2840,8 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                         /* Invoke parameters*/ (object[])null)
                         );
                 }
-                catch(TargetInvocationException e)
+                catch(TargetInvocationException)
                 {
-                    Exception inner = e.InnerException;
                     if ( this._ThrowsExceptions )
                     {
                         throw;
