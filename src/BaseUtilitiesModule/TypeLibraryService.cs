@@ -1093,8 +1093,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         /// <summary>
         /// Loads as a data file, so no DllMain runs. One TYPELIB resource is written to name.tlb;
         /// several are written to name.1.tlb, name.2.tlb and so on, and the result is true only if
-        /// every write succeeds. The module handle is never freed. The context parameter is not
-        /// used.
+        /// every write succeeds. The context parameter is not used.
         /// </summary>
         public static bool ExtractUnmanagedCOMTypelib(
             string                          dllPath,
