@@ -499,10 +499,9 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 			{
 				string pathFull = System.IO.Path.GetFullPath(pathname);
 
-				// 11 is 0x1 | 0x2 | 0x8 from SetErrorModeFlags (fail critical errors, no GP fault
-				// box, no open-file box), so a missing dependency makes the load fail quietly
-				// instead of showing a system dialog.
-				uint	previousErrorMode = SetErrorMode(11);
+				// No critical-error, GP fault or open-file boxes, so a missing dependency makes the
+				// load fail quietly instead of showing a system dialog.
+				uint	previousErrorMode = SetErrorMode((uint)SetErrorModeFlags.semFlagsNoErrorBoxes);
 				int		lastError;
 				string	msg;
 
