@@ -695,7 +695,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             }
             catch(Exception asmResolveException)
             {
-                Exception asmRslvXcptnInnerExcpt = asmResolveException.InnerException;
+                Exception innerException = asmResolveException.InnerException;
                 return null;
             }
         }
@@ -794,13 +794,13 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             )
         {
             Assembly     asm;
-            string       tlbPath    = Path.GetFullPath(assemblyPath);
+            string       pathFull   = Path.GetFullPath(assemblyPath);
             AssemblyName asmName;
             string       message    = null;
 
             try
             {
-                asmName = AssemblyName.GetAssemblyName(tlbPath);
+                asmName = AssemblyName.GetAssemblyName(pathFull);
                 asm = assemblyDomain.Load(asmName);
                 return asm;
             }
@@ -1866,9 +1866,9 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 
         private static void PrintUsage()
         {
-            foreach ( string pchar in arrUsageLines )
+            foreach ( string usageLine in arrUsageLines )
             {
-                System.Console.WriteLine( pchar );
+                System.Console.WriteLine( usageLine );
             }
         }
 
@@ -2832,7 +2832,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 {
                     _LastError = (int)(_DllRegSrvcType.InvokeMember(
                         /* Method to invoke */ strMethodName,
-                        /* Inoke option     */ BindingFlags.InvokeMethod,
+                        /* Invoke option    */ BindingFlags.InvokeMethod,
                         /* Binder object    */ (System.Reflection.Binder)null,
                         /* Target           */ Activator.CreateInstance(_DllRegSrvcType),
                         /* Invoke parameters*/ (object[])null)
