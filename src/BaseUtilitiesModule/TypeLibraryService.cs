@@ -646,8 +646,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
         /// </summary>
         public static string GetTypeLibPathFromAssemblyPath( string assemblyPath )
         {
-            string tlbPath = Path.ChangeExtension( assemblyPath, ".tlb" );
-            return tlbPath;
+            return Path.ChangeExtension( assemblyPath, ".tlb" );
         }
 
         /// <summary>
@@ -672,7 +671,6 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             // Get the search path from the app domain itself.
             string[]    asmNameKeys     = args.Name.Split(",".ToCharArray());
             string      asmSearchPath   = (string)AppDomain.CurrentDomain.GetData("ASM_LOAD_PATH");
-            Assembly    asmInstance     = null;
 
             // Search for an assembly exclusively in the given search path. If this fails it will fail when this function returns!
             string  asmName = asmNameKeys[0];
@@ -690,8 +688,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             {
                 // LoadFile places the assembly in a separate load context, so the same identity
                 // may exist twice if it was also loaded elsewhere.
-                asmInstance = Assembly.LoadFile(asmPath);
-                return asmInstance;
+                return Assembly.LoadFile(asmPath);
             }
             catch(Exception asmResolveException)
             {
@@ -793,7 +790,6 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             AppDomain assemblyDomain
             )
         {
-            Assembly     asm;
             string       pathFull   = Path.GetFullPath(assemblyPath);
             AssemblyName asmName;
             string       message    = null;
@@ -801,8 +797,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             try
             {
                 asmName = AssemblyName.GetAssemblyName(pathFull);
-                asm = assemblyDomain.Load(asmName);
-                return asm;
+                return assemblyDomain.Load(asmName);
             }
             catch(Exception e)
             {
@@ -2833,9 +2828,9 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                     _LastError = (int)(_DllRegSrvcType.InvokeMember(
                         /* Method to invoke */ strMethodName,
                         /* Invoke option    */ BindingFlags.InvokeMethod,
-                        /* Binder object    */ (System.Reflection.Binder)null,
+                        /* Binder object    */ null,
                         /* Target           */ Activator.CreateInstance(_DllRegSrvcType),
-                        /* Invoke parameters*/ (object[])null)
+                        /* Invoke parameters*/ null)
                         );
                 }
                 catch(TargetInvocationException)
@@ -2946,7 +2941,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
 
             public void ClearLastError()
             {
-                this._LastError = (int)0;
+                this._LastError = 0;
             }
 
             /// <summary>
@@ -3070,8 +3065,7 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
             /// </summary>
             public static ApplicationExecutionContext Empty()
             {
-                ApplicationExecutionContext ec = new ApplicationExecutionContext();
-                return ec;
+                return new ApplicationExecutionContext();
             }
             #endregion
             #region Properties
