@@ -2508,15 +2508,15 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 int res = 0;
 
                 IntPtr          pRefPtr = IntPtr.Zero;
-                FusionInstallReference  ImRef = new FusionInstallReference();
+                FusionInstallReference  installRef = new FusionInstallReference();
 
                 if ( null != referencingAppPath && referencingAppPath != string.Empty )
                 {
-                    ImRef = new FusionInstallReference( referencingAppPath );
+                    installRef = new FusionInstallReference( referencingAppPath );
                     // The struct is copied to unmanaged memory because the interface takes a raw
                     // pointer; DestroyStructure below frees the strings marshalled into it.
                     pRefPtr = Marshal.AllocHGlobal( Marshal.SizeOf(typeof(FusionInstallReference)) );
-                    Marshal.StructureToPtr(ImRef, pRefPtr, false);
+                    Marshal.StructureToPtr(installRef, pRefPtr, false);
                 }
 
                 res = CreateAssemblyCache( out asmCache, 0/*Reserved constant*/ );
@@ -2551,13 +2551,13 @@ namespace FENRILIA.Dev.Tools.BaseUtilitiesModule
                 int res = 0;
 
                 IntPtr          pRefPtr = IntPtr.Zero;
-                FusionInstallReference  ImRef = new FusionInstallReference();
+                FusionInstallReference  installRef = new FusionInstallReference();
 
                 if ( null != referencingAppPath && referencingAppPath != string.Empty )
                 {
-                    ImRef = new FusionInstallReference( referencingAppPath );
+                    installRef = new FusionInstallReference( referencingAppPath );
                     pRefPtr = Marshal.AllocHGlobal( Marshal.SizeOf(typeof(FusionInstallReference)) );
-                    Marshal.StructureToPtr(ImRef, pRefPtr, false);
+                    Marshal.StructureToPtr(installRef, pRefPtr, false);
                 }
 
                 res = CreateAssemblyCache( out asmCache, 0/*Reserved constant*/ );
