@@ -18,7 +18,6 @@
 
 #define ERROR_FILE_NOT_FOUND            2
 #define ERROR_INVALID_HANDLE            6
-#define ERROR_NOT_ENOUGH_MEMORY         8
 #define ERROR_MOD_NOT_FOUND             126
 #define ERROR_BAD_EXE_FORMAT            193
 #define ERROR_RESOURCE_DATA_NOT_FOUND   1812
